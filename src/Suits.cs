@@ -471,4 +471,8 @@ namespace FennoLia
     public sealed class WhistleblowerBodyReplacement : SuitBodyReplacement
     {
     }
+
+    public sealed class BundyBodyReplacement : SuitBodyReplacement
+    {
+    }
 }
