@@ -115,7 +115,6 @@ public class Terminal : MonoBehaviour
     private void Awake()
     {
         TerminalKeyword buy = ScriptableObject.CreateInstance<TerminalKeyword>();
-        buy.name = "Buy";
         buy.word = "buy";
         buy.isVerb = true;
         buy.compatibleNouns = new CompatibleNoun[0];

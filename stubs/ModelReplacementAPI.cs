@@ -50,13 +50,12 @@ namespace ModelReplacement
         public PlayerControllerB controller;
         public GameObject replacementModel;
         public GameObject replacementViewModel;
-        public ViewModelUpdater viewModelUpdater;
 
         protected abstract GameObject LoadAssetsAndReturnModel();
 
         protected virtual ViewModelUpdater GetViewModelUpdater()
         {
-            return new ViewModelUpdater { replacementViewModel = replacementViewModel };
+            return new ViewModelUpdater();
         }
 
         protected virtual void Start()
@@ -65,7 +64,7 @@ namespace ModelReplacement
             GameObject model = LoadAssetsAndReturnModel();
             replacementModel = UnityEngine.Object.Instantiate(model);
             replacementViewModel = new GameObject(model.name + "ViewModel");
-            viewModelUpdater = GetViewModelUpdater();
+            GetViewModelUpdater();
         }
 
         protected virtual void OnDestroy()
@@ -122,6 +121,5 @@ namespace ModelReplacement.Scripts.Player
 {
     public class ViewModelUpdater
     {
-        public GameObject replacementViewModel;
     }
 }

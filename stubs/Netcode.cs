@@ -29,7 +29,7 @@ namespace Unity.Netcode
             _buffer = new byte[size];
         }
 
-        /// <summary>Writes the length, then the UTF-16 characters; past the buffer's size it throws.</summary>
+        /// <summary>The length, then UTF-16 characters.</summary>
         public void WriteValueSafe(string s)
         {
             byte[] characters = Encoding.Unicode.GetBytes(s);
@@ -62,7 +62,6 @@ namespace Unity.Netcode
             _data = data;
         }
 
-        /// <summary>Reads what WriteValueSafe wrote; past the end it throws.</summary>
         public void ReadValueSafe(out string s)
         {
             int length = _position + 4 <= _data.Length ? BitConverter.ToInt32(_data, _position) : -1;
@@ -87,7 +86,6 @@ namespace Unity.Netcode
             _network = network;
         }
 
-        /// <summary>A second handler for the same name replaces the first.</summary>
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
         {
             _handlers[name] = callback;
@@ -98,7 +96,7 @@ namespace Unity.Netcode
             _network.Send(messageName, clientId, messageStream.ToArray());
         }
 
-        /// <summary>Hands a received message to its handler; one with no handler is dropped.</summary>
+        /// <summary>A message with no handler is dropped.</summary>
         internal void Deliver(ulong senderClientId, string messageName, byte[] data)
         {
             HandleNamedMessageDelegate handler;
@@ -109,10 +107,7 @@ namespace Unity.Netcode
         }
     }
 
-    /// <summary>
-    /// The host listens on 127.0.0.1 at Port and is client 0; each client that joins gets the next id, 1, 2, ....
-    /// Clients talk to the host only.
-    /// </summary>
+    /// <summary>The host listens on 127.0.0.1 at Port and is client 0; clients get 1, 2, ... and talk to the host only.</summary>
     public class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
@@ -124,12 +119,10 @@ namespace Unity.Netcode
 
         public static NetworkManager Singleton { get; private set; }
 
-        /// <summary>The TCP port the host listens on and clients connect to.</summary>
         public int Port = 7777;
 
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
@@ -150,7 +143,7 @@ namespace Unity.Netcode
             }
             catch (SocketException ex)
             {
-                Console.WriteLine("[Error:Netcode] Could not listen on port " + Port + ": " + ex.Message);
+                Console.WriteLine("[Error:Netcode] " + ex.Message);
                 return false;
             }
             _nextClientId = 1;
@@ -187,8 +180,7 @@ namespace Unity.Netcode
             }
             catch (Exception ex) when (ex is SocketException || ex is IOException)
             {
-                Console.WriteLine("[Error:Netcode] Could not join a host on port " + Port + ": " + ex.Message);
-                connection.Dispose();
+                Console.WriteLine("[Error:Netcode] " + ex.Message);
                 return false;
             }
             _connections[ServerClientId] = connection;
@@ -211,7 +203,6 @@ namespace Unity.Netcode
             }
             IsServer = false;
             IsClient = false;
-            IsHost = false;
             CustomMessagingManager = null;
         }
 
@@ -220,7 +211,6 @@ namespace Unity.Netcode
             _inbox.Clear();
             LocalClientId = localClientId;
             IsServer = host;
-            IsHost = host;
             IsClient = true;
             CustomMessagingManager = new CustomMessagingManager(this);
         }

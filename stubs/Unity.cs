@@ -53,7 +53,6 @@ namespace UnityEngine
             return _instanceId;
         }
 
-        /// <summary>Copies a game object with its position, named as Unity names a copy.</summary>
         public static GameObject Instantiate(GameObject original)
         {
             GameObject copy = new GameObject(original.name + "(Clone)");
@@ -61,7 +60,7 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>Marks the object destroyed now; it is released at the end of the frame.</summary>
+        /// <summary>Released at the end of the frame.</summary>
         public static void Destroy(Object obj)
         {
             if (obj == null || obj.destroyed)
@@ -74,10 +73,11 @@ namespace UnityEngine
 
         internal static void ReleaseDestroyed()
         {
-            Object[] pending = PendingDestroy.ToArray();
-            PendingDestroy.Clear();
-            foreach (Object obj in pending)
+            // What OnDestroy destroys goes too.
+            while (PendingDestroy.Count > 0)
             {
+                Object obj = PendingDestroy[0];
+                PendingDestroy.RemoveAt(0);
                 obj.Release();
             }
         }
@@ -174,10 +174,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
 
-        public Transform transform
-        {
-            get { return gameObject.transform; }
-        }
+        public Transform transform { get { return gameObject.transform; } }
 
         public T GetComponent<T>()
         {
@@ -213,7 +210,7 @@ namespace UnityEngine
 
         internal bool started;
 
-        /// <summary>Runs the routine up to its first yield now, then one step a frame.</summary>
+        /// <summary>Runs to the first yield now, then a step a frame.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             Coroutine coroutine = new Coroutine(routine);
@@ -229,10 +226,7 @@ namespace UnityEngine
 
         internal void StepCoroutines()
         {
-            foreach (Coroutine coroutine in _coroutines.ToArray())
-            {
-                Step(coroutine);
-            }
+            _coroutines.ToList().ForEach(Step);
         }
 
         private void Step(Coroutine coroutine)
@@ -257,10 +251,7 @@ namespace UnityEngine
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         private static float _skipped;
 
-        public static float realtimeSinceStartup
-        {
-            get { return (float)Clock.Elapsed.TotalSeconds + _skipped; }
-        }
+        public static float realtimeSinceStartup { get { return (float)Clock.Elapsed.TotalSeconds + _skipped; } }
 
         /// <summary>Stand-in only: moves the clock on as if that much time had passed.</summary>
         public static void Skip(float seconds)
@@ -269,10 +260,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// Stand-in only: what the engine does each frame. Start once, then Update, coroutines and LateUpdate,
-    /// then destroyed objects are released with OnDestroy.
-    /// </summary>
+    /// <summary>Stand-in only: the engine's frame. Start once, Update, coroutines, LateUpdate, then OnDestroy.</summary>
     public static class FrameLoop
     {
         public static void Step()
@@ -282,22 +270,12 @@ namespace UnityEngine
                 behaviour.started = true;
                 Call(behaviour, "Start");
             }
-            foreach (MonoBehaviour behaviour in GameObject.LiveBehaviours())
-            {
-                Call(behaviour, "Update");
-            }
-            foreach (MonoBehaviour behaviour in GameObject.LiveBehaviours())
-            {
-                behaviour.StepCoroutines();
-            }
-            foreach (MonoBehaviour behaviour in GameObject.LiveBehaviours())
-            {
-                Call(behaviour, "LateUpdate");
-            }
+            GameObject.LiveBehaviours().ForEach(behaviour => Call(behaviour, "Update"));
+            GameObject.LiveBehaviours().ForEach(behaviour => behaviour.StepCoroutines());
+            GameObject.LiveBehaviours().ForEach(behaviour => Call(behaviour, "LateUpdate"));
             Object.ReleaseDestroyed();
         }
 
-        /// <summary>Runs frames, about sixty a second, for that many seconds.</summary>
         public static void Run(float seconds)
         {
             Stopwatch elapsed = Stopwatch.StartNew();

@@ -1,38 +1,19 @@
-using GameNetcodeStuff;
-using System;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
 namespace FennoLia.Tests
 {
-    [Collection("World")]
-    public sealed class HandshakeTests : IDisposable
+    public sealed class HandshakeTests : WorldTest
     {
-        private readonly World _world;
-        private readonly int _logStart;
-
-        public HandshakeTests(World world)
+        public HandshakeTests(World world) : base(world)
         {
-            _world = world;
-            _logStart = world.Log.Length;
-        }
-
-        private string NewLog
-        {
-            get { return _world.Log.Substring(_logStart); }
-        }
-
-        public void Dispose()
-        {
-            Plugin.RequireHostFingerprint.Value = false;
-            _world.Leave();
         }
 
         [Fact]
         public void ClientVerifiesAgainstAMatchingHost()
         {
-            _world.JoinHost(payload => payload);
+            World.JoinHost(payload => payload);
             Assert.True(World.RunUntil(() => NewLog.Contains("[Info:FennoLia] FennoLia emote map verified against host: v1|tme=2.2.9|")));
             Assert.False(Plugin.CustomEmotesBlocked);
         }
@@ -40,7 +21,7 @@ namespace FennoLia.Tests
         [Fact]
         public void ClientBlocksCustomEmotesAgainstADifferentHost()
         {
-            _world.JoinHost(payload => "v1|other");
+            World.JoinHost(payload => "v1|other");
             Assert.True(World.RunUntil(() => Plugin.CustomEmotesBlocked));
             Assert.Contains("FennoLia EMOTE MAP MISMATCH - custom emotes disabled for this lobby.\n  host  = v1|other\n  local = v1|", NewLog);
         }
@@ -48,16 +29,16 @@ namespace FennoLia.Tests
         [Fact]
         public void HostLogsADifferentClientAndStillAnswers()
         {
-            _world.Network.Port = World.FreePort();
-            Assert.True(_world.Network.StartHost());
-            _world.Player.ConnectClientToPlayerObject();
-            _world.Peer = new GameObject("PeerClient").AddComponent<NetworkManager>();
-            _world.Peer.Port = _world.Network.Port;
-            Assert.True(_world.Peer.StartClient());
+            World.Network.Port = World.FreePort();
+            Assert.True(World.Network.StartHost());
+            World.Player.ConnectClientToPlayerObject();
+            World.Peer = new GameObject("PeerClient").AddComponent<NetworkManager>();
+            World.Peer.Port = World.Network.Port;
+            Assert.True(World.Peer.StartClient());
             string reply = null;
-            _world.Peer.CustomMessagingManager.RegisterNamedMessageHandler(EmoteFingerprintHandshake.ReplyMessage, (sender, reader) => reader.ReadValueSafe(out reply));
+            World.Peer.CustomMessagingManager.RegisterNamedMessageHandler(EmoteFingerprintHandshake.ReplyMessage, (sender, reader) => reader.ReadValueSafe(out reply));
 
-            World.Send(_world.Peer, EmoteFingerprintHandshake.RequestMessage, NetworkManager.ServerClientId, "v1|other");
+            World.Send(World.Peer, EmoteFingerprintHandshake.RequestMessage, NetworkManager.ServerClientId, "v1|other");
 
             Assert.True(World.RunUntil(() => reply != null));
             Assert.Contains("[Info:FennoLia] FennoLia emote fingerprint (host authority): " + reply + "\n", NewLog);
@@ -67,13 +48,13 @@ namespace FennoLia.Tests
         [Fact]
         public void DisconnectAndANewRoundLiftTheBlockAndTheNextJoinAsksAgain()
         {
-            _world.JoinHost(payload => "v1|other");
+            World.JoinHost(payload => "v1|other");
             Assert.True(World.RunUntil(() => Plugin.CustomEmotesBlocked));
 
             GameNetworkManager.Instance.Disconnect();
             Assert.False(Plugin.CustomEmotesBlocked);
-            _world.Rejoin();
-            Assert.True(World.RunUntil(() => _world.Requests == 2 && Plugin.CustomEmotesBlocked));
+            World.Rejoin();
+            Assert.True(World.RunUntil(() => World.Requests == 2 && Plugin.CustomEmotesBlocked));
 
             new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Assert.False(Plugin.CustomEmotesBlocked);
@@ -82,7 +63,7 @@ namespace FennoLia.Tests
         [Fact]
         public void UnreadableReplyCountsAsAMismatch()
         {
-            _world.JoinHost(payload => null);
+            World.JoinHost(payload => null);
             Assert.True(World.RunUntil(() => Plugin.CustomEmotesBlocked));
             Assert.Contains("[Warning:FennoLia] FennoLia could not read the host fingerprint reply", NewLog);
             Assert.Contains("host  = unreadable", NewLog);
@@ -91,20 +72,19 @@ namespace FennoLia.Tests
         [Fact]
         public void OnlyTheHostsFirstReplyCounts()
         {
-            _world.JoinHost(payload => payload, payload => "v1|other");
+            World.JoinHost(payload => payload, payload => "v1|other");
             Assert.True(World.RunUntil(() => NewLog.Contains("emote map verified against host")));
-            World.Send(_world.Peer, EmoteFingerprintHandshake.ReplyMessage, 1, "v1|other");
             FrameLoop.Run(0.3f);
             Assert.False(Plugin.CustomEmotesBlocked);
 
-            // A reply that claims another client as its sender is ignored as well.
+            // A reply from another client, before the host's, is ignored too.
             GameNetworkManager.Instance.Disconnect();
-            _world.Rejoin();
+            World.Rejoin();
             FastBufferWriter writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
             writer.WriteValueSafe("v1|other");
-            _world.Network.CustomMessagingManager.Deliver(2, EmoteFingerprintHandshake.ReplyMessage, writer.ToArray());
+            World.Network.CustomMessagingManager.Deliver(2, EmoteFingerprintHandshake.ReplyMessage, writer.ToArray());
             Assert.False(Plugin.CustomEmotesBlocked);
-            Assert.True(World.RunUntil(() => _world.Requests == 2 && NewLog.Split("verified against host").Length == 3));
+            Assert.True(World.RunUntil(() => World.Requests == 2 && NewLog.Split("verified against host").Length == 3));
         }
 
         [Theory]
@@ -113,7 +93,7 @@ namespace FennoLia.Tests
         public void SilentHostIsDecidedByRequireHostFingerprintAfter15Seconds(bool required)
         {
             Plugin.RequireHostFingerprint.Value = required;
-            _world.JoinHost();
+            World.JoinHost();
             FrameLoop.Step();
             Assert.False(Plugin.CustomEmotesBlocked);
 

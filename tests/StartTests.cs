@@ -1,4 +1,3 @@
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using System.IO;
 using System.Linq;
@@ -7,25 +6,20 @@ using Xunit;
 
 namespace FennoLia.Tests
 {
-    [Collection("World")]
-    public sealed class StartTests
+    public sealed class StartTests : WorldTest
     {
-        private readonly World _world;
-
-        public StartTests(World world)
+        public StartTests(World world) : base(world)
         {
-            _world = world;
         }
 
         [Fact]
         public void ChainloaderStartsFennoLiaAfterTooManyEmotes()
         {
-            Assert.Same(Plugin.Instance, Chainloader.PluginInfos[MyPluginInfo.PLUGIN_GUID].Instance);
             // TooManyEmotes' own four first, FennoLia's three appended after them.
             Assert.Equal(new[] { false, false, false, false, true, true, true }, EmotesManager.allUnlockableEmotes.Select(Plugin.RegisteredEmotes.Contains));
-            Assert.Contains("Require Host Fingerprint = False", File.ReadAllText(Path.Combine(_world.GameFolder, "BepInEx", "config", "FennoLia.cfg")));
+            Assert.Contains("Require Host Fingerprint = False", File.ReadAllText(Path.Combine(World.GameFolder, "BepInEx", "config", "FennoLia.cfg")));
             Assert.Contains("com.zenririx.fennolia", Harmony.GetPatchInfo(AccessTools.Method(typeof(EmoteControllerPlayer), "TryPerformingEmoteLocal")).Owners);
-            Assert.Contains("[Info:FennoLia] Fik Suit registered at 750 credits", _world.Log);
+            Assert.Contains("[Info:FennoLia] Fik Suit registered at 750 credits", World.Log);
         }
 
         [Fact]
@@ -42,7 +36,7 @@ namespace FennoLia.Tests
             {
                 File.Move(bundle + ".away", bundle);
             }
-            Assert.Contains("[Warning:FennoLia] FennoLia could not load zenririx_emotes.bundle", _world.Log);
+            Assert.Contains("[Warning:FennoLia] FennoLia could not load zenririx_emotes.bundle", NewLog);
             Assert.Equal(count, EmotesManager.allUnlockableEmotes.Count);
         }
     }

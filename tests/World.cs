@@ -1,5 +1,4 @@
 using BepInEx.Bootstrap;
-using FennoLia;
 using GameNetcodeStuff;
 using System;
 using System.Collections.Generic;
@@ -15,10 +14,7 @@ using Xunit;
 
 namespace FennoLia.Tests
 {
-    /// <summary>
-    /// One loaded game for all tests, as the example sets it up: FennoLia and its bundles in a game folder's
-    /// plugins, loaded by the chainloader, with a network manager, a round, a terminal and the local player.
-    /// </summary>
+    /// <summary>One game for all tests, set up as the example does, with FennoLia in its game folder's plugins.</summary>
     public sealed class World
     {
         private readonly StringWriter _output = new StringWriter();
@@ -28,17 +24,13 @@ namespace FennoLia.Tests
         {
             _console = TextWriter.Synchronized(_output);
             Console.SetOut(_console);
-
-            GameFolder = Path.Combine(Path.GetTempPath(), "fennolia-tests-" + Guid.NewGuid().ToString("N"));
-            string plugins = Path.Combine(GameFolder, "BepInEx", "plugins");
-            Directory.CreateDirectory(plugins);
-            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+            GameFolder = Directory.CreateTempSubdirectory("fennolia-").FullName;
+            string plugins = Directory.CreateDirectory(Path.Combine(GameFolder, "BepInEx", "plugins")).FullName;
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.bundle"))
             {
-                if (file.EndsWith(".bundle") || Path.GetFileName(file) == "FennoLia.dll")
-                {
-                    File.Copy(file, Path.Combine(plugins, Path.GetFileName(file)));
-                }
+                File.Copy(file, Path.Combine(plugins, Path.GetFileName(file)));
             }
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "FennoLia.dll"), Path.Combine(plugins, "FennoLia.dll"));
 
             Chainloader.Start(GameFolder);
             Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
@@ -52,17 +44,16 @@ namespace FennoLia.Tests
         }
 
         public string GameFolder { get; }
-        /// <summary>The stand-in host a test joins, or a second client of this game's host.</summary>
-        public NetworkManager Peer { get; set; }
-        /// <summary>How many fingerprint requests the peer host got, and the unlock updates that reached it.</summary>
-        public int Requests { get; private set; }
-        public List<string> UnlockUpdates { get; } = new List<string>();
         public NetworkManager Network { get; }
         public Terminal Terminal { get; }
         public PlayerControllerB Player { get; }
         public EmoteControllerPlayer Emotes { get; }
+        /// <summary>The stand-in host a test joins, or a client of this game's host.</summary>
+        public NetworkManager Peer { get; set; }
+        /// <summary>Fingerprint requests the peer host got, and unlock updates that reached it.</summary>
+        public int Requests { get; private set; }
+        public List<string> UnlockUpdates { get; } = new List<string>();
 
-        /// <summary>Everything logged so far.</summary>
         public string Log
         {
             get
@@ -75,8 +66,8 @@ namespace FennoLia.Tests
         }
 
         /// <summary>
-        /// Joins a new host that answers each fingerprint request with each reply in turn (from the client's
-        /// payload; null sends an empty message). With no replies it is a host without FennoLia.
+        /// Joins a new host that answers each fingerprint request with each reply, made from the client's
+        /// payload (null: an empty message). With no replies it is a host without FennoLia.
         /// </summary>
         public void JoinHost(params Func<string, string>[] replies)
         {
@@ -114,29 +105,23 @@ namespace FennoLia.Tests
             Player.ConnectClientToPlayerObject();
         }
 
-        /// <summary>Leaves the session as the game does and stops the peer.</summary>
         public void Leave()
         {
             GameNetworkManager.Instance.Disconnect();
-            if (Peer != null)
-            {
-                Peer.Shutdown();
-                UnityEngine.Object.Destroy(Peer.gameObject);
-                Peer = null;
-            }
-            FrameLoop.Step();
+            Peer?.Shutdown();
+            Peer = null;
         }
 
         public static int FreePort()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             return port;
         }
 
-        /// <summary>Runs frames until the condition holds, for five seconds at most.</summary>
+        /// <summary>Runs frames until the condition holds, five seconds at most.</summary>
         public static bool RunUntil(Func<bool> condition)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(5);
@@ -162,5 +147,31 @@ namespace FennoLia.Tests
     [CollectionDefinition("World")]
     public sealed class WorldCollection : ICollectionFixture<World>
     {
+    }
+
+    /// <summary>A test in the shared world: sees what it logged, and leaves any session it joined.</summary>
+    [Collection("World")]
+    public abstract class WorldTest : IDisposable
+    {
+        private readonly int _logStart;
+
+        protected WorldTest(World world)
+        {
+            World = world;
+            _logStart = world.Log.Length;
+        }
+
+        protected World World { get; }
+
+        protected string NewLog
+        {
+            get { return World.Log.Substring(_logStart); }
+        }
+
+        public void Dispose()
+        {
+            Plugin.RequireHostFingerprint.Value = false;
+            World.Leave();
+        }
     }
 }
