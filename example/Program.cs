@@ -96,7 +96,7 @@ internal static class Program
                     Console.WriteLine("A new round started.");
                     break;
                 case "emote":
-                    Report(line, emote != null && emotes.TryPerformingEmoteLocal(emote), emotes);
+                    Report(line, emotes.TryPerformingEmoteLocal(emote), emotes);
                     break;
                 case "sync":
                     // The other player started the emote on their own machine; this client only joins it.

@@ -107,7 +107,7 @@ namespace UnityEngine
     {
         /// <summary>Game objects in the scene; assets loaded from a bundle are not.</summary>
         private static readonly List<GameObject> Scene = new List<GameObject>();
-        private readonly List<Component> _components = new List<Component>();
+        internal readonly List<Component> components = new List<Component>();
 
         public GameObject(string name) : this(name, true)
         {
@@ -139,34 +139,29 @@ namespace UnityEngine
         {
             Component component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
-            _components.Add(component);
+            components.Add(component);
             FrameLoop.Call(component, "Awake");
             return component;
         }
 
         public T GetComponent<T>()
         {
-            return _components.OfType<T>().FirstOrDefault();
+            return components.OfType<T>().FirstOrDefault();
         }
 
         internal static List<MonoBehaviour> LiveBehaviours()
         {
-            return Scene.ToArray().SelectMany(gameObject => gameObject._components).OfType<MonoBehaviour>()
+            return Scene.ToArray().SelectMany(gameObject => gameObject.components).OfType<MonoBehaviour>()
                 .Where(behaviour => !behaviour.destroyed && !behaviour.gameObject.destroyed).ToList();
         }
 
         internal override void Release()
         {
             Scene.Remove(this);
-            foreach (Component component in _components.ToArray())
+            foreach (Component component in components.ToArray())
             {
                 component.Release();
             }
-        }
-
-        internal void Remove(Component component)
-        {
-            _components.Remove(component);
         }
     }
 
@@ -184,7 +179,7 @@ namespace UnityEngine
         internal override void Release()
         {
             destroyed = true;
-            gameObject.Remove(this);
+            gameObject.components.Remove(this);
             FrameLoop.Call(this, "OnDestroy");
         }
     }

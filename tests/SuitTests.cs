@@ -28,9 +28,9 @@ namespace FennoLia.Tests
         }
 
         /// <summary>Registers the suits again, with a config file that holds these lines.</summary>
-        private static void Register(string config)
+        private void Register(string config)
         {
-            string path = Path.GetTempFileName();
+            string path = Path.Combine(World.GameFolder, "suits-test.cfg");
             File.WriteAllText(path, config);
             Suits.Initialize(new ConfigFile(path, true));
         }
