@@ -181,6 +181,7 @@ namespace Unity.Netcode
             catch (Exception ex) when (ex is SocketException || ex is IOException)
             {
                 Console.WriteLine("[Error:Netcode] " + ex.Message);
+                connection.Dispose();
                 return false;
             }
             _connections[ServerClientId] = connection;
