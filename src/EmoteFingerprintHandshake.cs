@@ -1,4 +1,3 @@
-using BepInEx.Bootstrap;
 using Unity.Collections;
 using Unity.Netcode;
 using System;

@@ -3,7 +3,6 @@ using HarmonyLib;
 using TooManyEmotes;
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace FennoLia
 {

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using UnityEngine;
-using Random = System.Random;
 using Object = UnityEngine.Object;
 using Material = UnityEngine.Material;
 
