@@ -71,11 +71,11 @@ namespace FennoLia
 
             // Instance ids are non-zero for live objects, so 0 after ResetForNewSession always
             // forces a fresh start here.
-            int generation = network.GetInstanceID();
-            if (_handlerNetworkManagerId != generation || _handlersRegisteredAsServer != network.IsServer)
+            int networkManagerId = network.GetInstanceID();
+            if (_handlerNetworkManagerId != networkManagerId || _handlersRegisteredAsServer != network.IsServer)
             {
                 ResetLobbyState();
-                _handlerNetworkManagerId = generation;
+                _handlerNetworkManagerId = networkManagerId;
                 _handlersRegisteredAsServer = network.IsServer;
             }
 
