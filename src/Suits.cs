@@ -310,7 +310,7 @@ namespace FennoLia
         [HarmonyPostfix]
         private static void AddTypedSpellings(Terminal __instance)
         {
-            TerminalNodesList terminal = __instance.terminalNodes;
+            TerminalNodesList nodes = __instance.terminalNodes;
             foreach (string storeName in Suits.RegisteredStoreNames)
             {
                 // Match against how the word is already normalised: lower case, spaces as dashes.
@@ -318,12 +318,12 @@ namespace FennoLia
                 string compact = WithoutPunctuation(spaced);
                 // Skips names with no punctuation and spellings that already exist, so running
                 // Start again adds no duplicates.
-                if (compact == spaced || FindKeyword(terminal, compact) != null)
+                if (compact == spaced || FindKeyword(nodes, compact) != null)
                 {
                     continue;
                 }
 
-                TerminalKeyword store = FindKeyword(terminal, spaced);
+                TerminalKeyword store = FindKeyword(nodes, spaced);
                 if (store == null)
                 {
                     continue;
@@ -335,10 +335,10 @@ namespace FennoLia
                 keyword.defaultVerb = store.defaultVerb;
                 // The arrays are replaced rather than changed in place; Append always allocates
                 // one slot more.
-                terminal.allKeywords = Append(terminal.allKeywords, keyword);
+                nodes.allKeywords = Append(nodes.allKeywords, keyword);
 
                 // Reusing the result nodes keeps both spellings behaving identically.
-                foreach (TerminalKeyword verb in terminal.allKeywords)
+                foreach (TerminalKeyword verb in nodes.allKeywords)
                 {
                     if (!verb.isVerb || verb.compatibleNouns == null)
                     {
